@@ -40,13 +40,13 @@ namespace SmsExcelAddin.Storage
             try
             {
                 // Preserve the existing SmsType if the stored record is for the same user;
-                // otherwise fall back to Normal.
+                // otherwise fall back to Standard.
                 StoredCredentials existing = Load();
                 // The username match ignores case, so a change of case alone keeps the stored
                 // SmsType.
                 SmsType preservedType = (existing != null && string.Equals(existing.Username, username, StringComparison.OrdinalIgnoreCase))
                     ? existing.SmsType
-                    : SmsType.Normal;
+                    : SmsType.Standard;
                 var payload = new StoredCredentials
                 {
                     Username = username,
