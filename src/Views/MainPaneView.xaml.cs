@@ -17,7 +17,7 @@ namespace SmsExcelAddin.Views
 {
     public partial class MainPaneView : UserControl
     {
-        private const string AppDisplayName = "Send SMS Excel Addon";
+        internal const string AppDisplayName = "Send SMS Excel Addon";
 
         private readonly SmsLoginApiClient _api = new SmsLoginApiClient();
         private readonly CredentialStore _store = new CredentialStore();
