@@ -46,7 +46,7 @@ namespace SmsExcelAddin.Api
 
     public class SmsLoginApiClient
     {
-        private const string BaseUrl = "https://smslogin.co/v3/api.php";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("SMSLOGIN_API_URL") ?? "https://smslogin.co/v3/api.php";
         private readonly HttpClient _http;
 
         public SmsLoginApiClient()
