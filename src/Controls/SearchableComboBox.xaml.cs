@@ -72,10 +72,12 @@ namespace SmsExcelAddin.Controls
         private static void OnSelectedItemChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var ctrl = (SearchableComboBox)d;
-            // While CommitSelection sets SelectedItem it writes the text itself afterwards, so
-            // this echo is skipped.
+            // While CommitSelection sets SelectedItem it writes the text itself afterwards and
+            // raises SelectionChanged once, so this echo is skipped.
             if (ctrl._committing) return;
             ctrl.SetEditText(e.NewValue);
+            // A set from code is a selection change too; callers rely on it to react.
+            ctrl.SelectionChanged?.Invoke(ctrl, EventArgs.Empty);
         }
 
         private string DisplayText(object item)
