@@ -98,17 +98,17 @@ namespace SmsLoginServer
             lock (_lock)
             {
                 if (!_accounts.TryGetValue(query["username"] ?? string.Empty, out Account account) || account.ApiKey != query["apikey"])
-                    return Error("Invalid Credentials");
+                    return Reply("Error", "Invalid Credentials");
 
                 if (query["senderid-list"] == "1")
-                    return new JObject { ["senderid-list"] = string.Join(",", account.SenderIds) }.ToString(Formatting.None);
+                    return Reply("senderid-list", string.Join(",", account.SenderIds));
 
                 // The gateway sends this list in single quotes, which the client turns back into JSON.
                 if (query["template-list"] == "1")
                     return account.Templates.ToString(Formatting.None).Replace('"', '\'');
 
                 if (query["mobile"] == null)
-                    return new JObject { ["Credits"] = account.Credits.ToString() }.ToString(Formatting.None);
+                    return Reply("Credits", account.Credits.ToString());
 
                 return Send(account, query);
             }
@@ -122,26 +122,29 @@ namespace SmsLoginServer
             string schedule = query["schedule"];
 
             if (!account.SenderIds.Contains(senderId))
-                return Error("Invalid Sender ID");
+                return Reply("Error", "Invalid Sender ID");
             if (!TenDigits.IsMatch(mobile))
-                return Error("Invalid Mobile Number");
+                return Reply("Error", "Invalid Mobile Number");
             if (string.IsNullOrWhiteSpace(message))
-                return Error("Empty Message");
+                return Reply("Error", "Empty Message");
             // The schedule is ddMMyyyyHHmm.
             if (schedule != null && !TwelveDigits.IsMatch(schedule))
-                return Error("Invalid Schedule");
+                return Reply("Error", "Invalid Schedule");
             if (account.Credits <= 0)
-                return Error("Insufficient Credits");
+                return Reply("Error", "Insufficient Credits");
 
             account.Credits--;
             string campaignId = string.IsNullOrEmpty(query["campid"]) ? "ex" + (++_lastCampaign).ToString("000") : query["campid"];
             Console.WriteLine($"campaign {campaignId} | to {mobile} | sender {senderId} | template {query["templateid"]} | schedule {schedule ?? "now"} | {message}");
-            return new JObject { ["campid"] = campaignId }.ToString(Formatting.None);
+            return Reply("campid", campaignId);
         }
 
-        private static string Error(string text)
+        /// <summary>
+        /// Every answer but the template list is one object with one string field.
+        /// </summary>
+        private static string Reply(string key, string value)
         {
-            return new JObject { ["Error"] = text }.ToString(Formatting.None);
+            return new JObject { [key] = value }.ToString(Formatting.None);
         }
     }
 }
