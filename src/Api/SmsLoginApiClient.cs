@@ -92,17 +92,14 @@ namespace SmsExcelAddin.Api
             // Primary shape: { "senderid-list": "<comma-separated sender IDs>" }, so take the
             // inner string out of the object here.
             string listJson = normalized.Trim();
-            // If the list is missing from the object, listJson stays as the whole object text and
-            // is then split as-is.
+            // An object whose list is empty or missing gives no sender IDs, rather than its own
+            // text split as names.
             if (listJson.StartsWith("{"))
             {
                 try
                 {
                     var response = JsonConvert.DeserializeObject<SenderIdListApiResponse>(normalized);
-                    if (response != null && !string.IsNullOrEmpty(response.SenderIdList))
-                    {
-                        listJson = response.SenderIdList;
-                    }
+                    listJson = response?.SenderIdList ?? string.Empty;
                 }
                 catch (JsonException)
                 {

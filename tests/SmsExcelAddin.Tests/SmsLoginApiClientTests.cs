@@ -69,6 +69,8 @@ namespace SmsExcelAddin.Tests
             Assert.Equal("1107160000000000001", first.TemplateId);
             Assert.Equal("SMSDEM", first.SenderId);
             Assert.Equal("2026-01-05 10:30:00", first.GeneratedOn);
+            // An account with none gets an empty list, not the answer's text as names.
+            Assert.Empty(await _client.GetSenderIdsAsync("empty", "empty-key-456"));
         }
 
         [Fact]
