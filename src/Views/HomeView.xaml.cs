@@ -475,12 +475,13 @@ namespace SmsExcelAddin.Views
             foreach (var segment in _standardSegments)
             {
                 if (!(segment is BlankSlot slot)) continue;
-                // Custom blanks are skipped, so typed text survives a header refresh.
-                if (slot.IsCustom) continue;
 
                 string previous = slot.Combo.SelectedItem as string;
                 var options = BuildBlankOptions();
                 slot.Combo.ItemsSource = options;
+                // Custom blanks get the new columns for when the user goes back to the picker,
+                // but keep their typed text.
+                if (slot.IsCustom) continue;
 
                 // Keep the previous selection if still offered, else pick whichever header now matches
                 string match = previous != null && options.Contains(previous)
