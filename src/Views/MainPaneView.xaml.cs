@@ -120,6 +120,8 @@ namespace SmsExcelAddin.Views
             _senderIds = new List<SenderIdInfo>();
             _homeView.SetTemplates(_templates);
             _homeView.SetSenderIds(_senderIds);
+            _templateListView.SetTemplates(_templates);
+            _senderIdListView.SetSenderIds(_senderIds);
             _homeView.MessageText = string.Empty;
             ContentHost.Content = null;
 
