@@ -216,10 +216,13 @@ namespace SmsExcelAddin.Controls
         }
 
         /// <summary>
-        /// Typed text that was not committed is discarded here, including after Escape.
+        /// Typed text that was not committed is discarded here, including after Escape, but not
+        /// when the list closed because the filter matched nothing while the user is typing.
         /// </summary>
         private void ResultsPopup_Closed(object sender, EventArgs e)
         {
+            // Only ShowFilteredList empties the list, and it closes the popup as it does so.
+            if (ResultsList.Items.Count == 0) return;
             // restore text to the current selection when the list closes
             SetEditText(SelectedItem);
         }
