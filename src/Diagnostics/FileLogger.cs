@@ -132,6 +132,11 @@ namespace SmsExcelAddin.Diagnostics
                 try
                 {
                     File.Move(LogPath, backupPath);
+                    // A file made under the old name right after a rename can take over the old
+                    // file's creation time (file system tunneling), which the next launch reads as
+                    // the window start, so the new log is made here with the current one.
+                    File.WriteAllText(LogPath, string.Empty);
+                    File.SetCreationTime(LogPath, DateTime.Now);
                 }
                 catch
                 {
