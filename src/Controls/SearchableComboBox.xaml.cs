@@ -2,14 +2,13 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace SmsExcelAddin.Controls
 {
-    public partial class SearchableComboBox : System.Windows.Controls.UserControl
+    public partial class SearchableComboBox : UserControl
     {
         public static readonly DependencyProperty ItemsSourceProperty =
             DependencyProperty.Register(nameof(ItemsSource), typeof(IEnumerable),
@@ -144,7 +143,7 @@ namespace SmsExcelAddin.Controls
             ResultsPopup.IsOpen = ResultsList.Items.Count > 0;
         }
 
-        private void EditBox_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void EditBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Down)
             {
@@ -156,7 +155,7 @@ namespace SmsExcelAddin.Controls
                     // Selecting index 0 alone leaves focus on the ListBox; focusing the container
                     // lets arrow keys move from the first row.
                     ResultsList.SelectedIndex = 0;
-                    (ResultsList.ItemContainerGenerator.ContainerFromIndex(0) as System.Windows.Controls.ListBoxItem)?.Focus();
+                    (ResultsList.ItemContainerGenerator.ContainerFromIndex(0) as ListBoxItem)?.Focus();
                 }
                 e.Handled = true;
             }
@@ -176,13 +175,13 @@ namespace SmsExcelAddin.Controls
             }
         }
 
-        private void ResultsList_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void ResultsList_MouseUp(object sender, MouseButtonEventArgs e)
         {
             if (ResultsList.SelectedItem != null)
                 CommitSelection(ResultsList.SelectedItem);
         }
 
-        private void ResultsList_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void ResultsList_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Return && ResultsList.SelectedItem != null)
             {

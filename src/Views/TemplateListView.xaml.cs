@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using SmsExcelAddin.Models;
 
 namespace SmsExcelAddin.Views
 {
-    public partial class TemplateListView : System.Windows.Controls.UserControl
+    public partial class TemplateListView : UserControl
     {
         /// <summary>
         /// Raised only when a double-click lands while a TemplateInfo row is selected; other
@@ -25,7 +27,7 @@ namespace SmsExcelAddin.Views
             TemplatesGrid.ItemsSource = templates;
         }
 
-        private void TemplatesGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void TemplatesGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             if (TemplatesGrid.SelectedItem is TemplateInfo tpl)
                 TemplateActivated?.Invoke(tpl);
